@@ -18,6 +18,11 @@ namespace Tests
     static class Client
     {
         /// <summary>
+        /// the client's header that opens the NTLM handshake
+        /// </summary>
+        public const string Negotiate = "Proxy-Authorization: NTLM TlRMTVNTUAABAAAABoIIAAAAAAAAAAAAAAAAAAAAAAA=\r\n";
+
+        /// <summary>
         /// a fresh service folder, with the helper program in its plugins folder or without it
         /// </summary>
         public static string Folder(bool WithHelper)
@@ -107,7 +112,7 @@ namespace Tests
             while (true)
             {
                 Task<HelperProcess> Next = Task.Run(() => MyConfig.GetFreeHelper());
-                if (!Next.Wait(1000))
+                if (!Next.Wait(2000))
                 {
                     foreach (HelperProcess H in Taken)
                     {

@@ -44,7 +44,7 @@ namespace Tests
             Socket ClientSide;
             Socket ServiceSide = Client.Connect(out ClientSide);
 
-            ProxyRequest First = Client.Request(ServiceSide, "Proxy-Authorization: NTLM TlRMTVNTUAABAAAABoIIAAAAAAAAAAAAAAAAAAAAAAA=\r\n");
+            ProxyRequest First = Client.Request(ServiceSide, Client.Negotiate);
             PluginVoidResult Result = Client.SignIn(Plugin, First, ClientSide, Client.Authenticate("CORP", "alice"));
             Assert.Equal("<-AF CORP\\alice\r\n", Result.WriteToPluginsLog);
             ProxyRequest.Authorization A = Assert.Single(First.AUTHORIZATION);
@@ -69,14 +69,13 @@ namespace Tests
             Plugin.LoadPluginSettings(Client.Folder(true));
             Socket ClientSide;
             Socket ServiceSide = Client.Connect(out ClientSide);
-            string Negotiate = "Proxy-Authorization: NTLM TlRMTVNTUAABAAAABoIIAAAAAAAAAAAAAAAAAAAAAAA=\r\n";
 
-            ProxyRequest NoAnswer = Client.Request(ServiceSide, Negotiate);
+            ProxyRequest NoAnswer = Client.Request(ServiceSide, Client.Negotiate);
             Client.SignIn(Plugin, NoAnswer, ClientSide, "Proxy-Authorization: Basic Ym9iOnB3\r\n");
             Assert.Empty(NoAnswer.AUTHORIZATION);
 
-            ProxyRequest NotAuthenticate = Client.Request(ServiceSide, Negotiate);
-            PluginVoidResult Result = Client.SignIn(Plugin, NotAuthenticate, ClientSide, Negotiate);
+            ProxyRequest NotAuthenticate = Client.Request(ServiceSide, Client.Negotiate);
+            PluginVoidResult Result = Client.SignIn(Plugin, NotAuthenticate, ClientSide, Client.Negotiate);
             Assert.StartsWith("<-NA ", Result.WriteToPluginsLog);
             Assert.Empty(NotAuthenticate.AUTHORIZATION);
 
@@ -115,7 +114,7 @@ namespace Tests
             Socket ServiceSide = Client.Connect(out ClientSide);
 
             Assert.Equal(" REQUEST BUILDED UP. [PROXY-AUTHORIZATION:]=>null\r\n", Plugin.OnNewProxyRequestBuild(Client.Request(ServiceSide, "")).WriteToPluginsLog);
-            PluginVoidResult Result = Client.SignIn(Plugin, Client.Request(ServiceSide, "Proxy-Authorization: NTLM TlRMTVNTUAABAAAABoIIAAAAAAAAAAAAAAAAAAAAAAA=\r\n"), ClientSide, Client.Authenticate("CORP", "alice"));
+            PluginVoidResult Result = Client.SignIn(Plugin, Client.Request(ServiceSide, Client.Negotiate), ClientSide, Client.Authenticate("CORP", "alice"));
             Assert.Matches("^ REQUEST BUILDED UP\\. \\[PROXY-AUTHORIZATION:\\]=>NTLM->YR\r\n<-TT TlRMTVNTUAAC.*\r\n->KK\r\n<-AF CORP\\\\alice\r\n$", Result.WriteToPluginsLog);
             Assert.EndsWith(" already secured\r\n", Plugin.OnNewProxyRequestBuild(Client.Request(ServiceSide, "")).WriteToPluginsLog);
             Plugin.OnUnPlug(UnplugReason.ServiceShutdown);
@@ -145,7 +144,7 @@ namespace Tests
             Auth_NTLM Plugin = new Auth_NTLM();
             Plugin.LoadPluginSettings(Client.Folder(false));
             Socket ClientSide;
-            ProxyRequest Request = Client.Request(Client.Connect(out ClientSide), "Proxy-Authorization: NTLM TlRMTVNTUAABAAAABoIIAAAAAAAAAAAAAAAAAAAAAAA=\r\n");
+            ProxyRequest Request = Client.Request(Client.Connect(out ClientSide), Client.Negotiate);
             Assert.Equal("NULL HELPER!!!\r\n", Plugin.OnNewProxyRequestBuild(Request).WriteToPluginsLog);
             Assert.Empty(Request.AUTHORIZATION);
             Plugin.OnUnPlug(UnplugReason.ServiceShutdown);
