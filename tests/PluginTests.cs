@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -190,7 +191,7 @@ namespace Tests
             Window.Show();
             Plugin.Show_Setting_For_User_To_Edit(Window);
             Form Settings = Assert.Single(Window.MdiChildren);
-            var Ids = Client.Pool(Auth_NTLM.MyConfig);
+            List<int> Ids = Client.Pool(Auth_NTLM.MyConfig);
 
             Plugin.OnUnPlug(UnplugReason.ServiceShutdown);
             Assert.True(Settings.IsDisposed);
@@ -232,7 +233,7 @@ namespace Tests
             Assert.Same(Shared, Plugin.OnServerDataArrived(BYTES, BYTES.Length, Request));
             Assert.Same(Shared, Plugin.OnFtpDataArrived(BYTES, BYTES.Length, Request));
             Assert.Same(Shared, Plugin.OnProxyRequestDisposing(Request));
-            Plugin.OnPlug(new System.Collections.Generic.List<SharpProxyPlugin> { Plugin });
+            Plugin.OnPlug(new List<SharpProxyPlugin> { Plugin });
             Plugin.AfterServerDisconnected(Request);
             Plugin.AfterProxyRequestDisposed(Request);
             Assert.Equal("GET / HTTP/1.1\r\n\r\n", Encoding.ASCII.GetString(BYTES));
