@@ -145,7 +145,7 @@ namespace SharpProxyService
         {
             StringBuilder Head = new StringBuilder();
             byte[] One = new byte[1];
-            while (!Head.ToString().EndsWith("\r\n\r\n"))
+            while (Head.Length < 4 || Head.ToString(Head.Length - 4, 4) != "\r\n\r\n")
             {
                 if (Client.Receive(One) == 0)
                 {
