@@ -12,7 +12,7 @@ namespace SharpProxyService
     public class HelperProcess
     {
         /// <summary>
-        /// The session holding process
+        /// The session holding process, null while it could not be started
         /// </summary>
         public System.Diagnostics.Process Helper;
 
@@ -33,7 +33,7 @@ namespace SharpProxyService
         {
             get
             {
-                if (Helper.HasExited)//if the process has exited
+                if (Helper == null || Helper.HasExited)//if the process has exited or could not be started
                 {
                     try
                     {
@@ -53,7 +53,8 @@ namespace SharpProxyService
                     }
                     catch
                     {
-                        return true;
+                        Helper = null;//started again on next read
+                        throw;
                     }
                     _Busy = false;
                     return _Busy;
@@ -89,7 +90,10 @@ namespace SharpProxyService
                 Helper.StartInfo.CreateNoWindow = true;
                 Helper.Start();
             }
-            catch { }
+            catch
+            {
+                Helper = null;//started on first read of Busy
+            }
         }
     }
 
@@ -122,7 +126,7 @@ namespace SharpProxyService
         /// <summary>
         /// get free helper with lock syntax
         /// </summary>
-        /// <returns>free helper</returns>
+        /// <returns>free helper, null when none of them can be started</returns>
         public HelperProcess GetFreeHelper()
         {
             try
@@ -131,14 +135,25 @@ namespace SharpProxyService
                 {
                     lock (Processes)
                     {
-
+                        int Failed = 0;
                         foreach (HelperProcess p in Processes)
                         {
-                            if (p.Busy == false)
+                            try
                             {
-                                p.Busy = true;
-                                return p;
+                                if (p.Busy == false)
+                                {
+                                    p.Busy = true;
+                                    return p;
+                                }
                             }
+                            catch
+                            {
+                                Failed++;//this one can't be started, look at the others
+                            }
+                        }
+                        if (Failed == Processes.Count)
+                        {
+                            return null;
                         }
                     }
                     System.Threading.Thread.Sleep(100);
@@ -227,6 +242,10 @@ namespace SharpProxyService
                     try
                     {
                         PPP.Helper.Kill();
+                    }
+                    catch { }
+                    try
+                    {
                         PPP.Helper.Dispose();
                     }
                     catch { }

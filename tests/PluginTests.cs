@@ -124,14 +124,25 @@ namespace Tests
         [Fact]
         public void HelperPool_RestartsAnExitedHelper()
         {
+            string CWD = Client.Folder(true);
             Auth_NTLM Plugin = new Auth_NTLM();
-            Plugin.LoadPluginSettings(Client.Folder(true));
+            Plugin.LoadPluginSettings(CWD);
             HelperProcess H = Auth_NTLM.MyConfig.GetFreeHelper();
             int Id = H.Helper.Id;
             H.Helper.Kill();
             H.Helper.WaitForExit();
             H.Busy = false;
 
+            string Program = Path.Combine(CWD, "plugins", "mswin_ntlm_auth.exe");
+            File.Move(Program, Program + ".away");
+            for (int i = 0; i < 2; i++)
+            {
+                HelperProcess Other = Auth_NTLM.MyConfig.GetFreeHelper();
+                Assert.NotNull(Other);
+                Assert.NotSame(H, Other);
+                Other.Busy = false;
+            }
+            File.Move(Program + ".away", Program);
             Assert.Same(H, Auth_NTLM.MyConfig.GetFreeHelper());
             Assert.NotEqual(Id, H.Helper.Id);
             H.Helper.StandardInput.WriteLine("YR");
