@@ -223,10 +223,14 @@ namespace SharpProxyService
 
                         //send to client
                         CurrentProxyRequest.ClientSocket.Send(BYTES);
-                        //get respond
+                        //get respond, up to the blank line that ends its head
                         BYTES = new byte[2048];
-                        CurrentProxyRequest.ClientSocket.Receive(BYTES);
-                        String T = Encode.GetString(BYTES);
+                        String T = "";
+                        int Count;
+                        while (!T.Contains("\r\n\r\n") && (Count = CurrentProxyRequest.ClientSocket.Receive(BYTES)) > 0)
+                        {
+                            T += Encode.GetString(BYTES, 0, Count);
+                        }
                         string CLIENTRESPONED = T.Replace("\r", "");
                         string[] LINES = CLIENTRESPONED.Split(System.Convert.ToChar("\n"));
                         string TheStupidData = null;
@@ -268,8 +272,9 @@ namespace SharpProxyService
                         }
 
                     }
-                    catch
+                    catch (Exception fff)
                     {
+                        result.WriteToPluginsLog += fff.Message + "\r\n";
                     }
                     H.Busy = false;
 

@@ -69,12 +69,15 @@ namespace Tests
 
         /// <summary>
         /// hands a request that opens the NTLM handshake to the plugin, the client answering its challenge with Reply
+        /// in two TCP segments
         /// </summary>
         public static PluginVoidResult SignIn(SharpProxyPlugin Plugin, ProxyRequest Request, Socket ClientSide, string Reply)
         {
             Task<PluginVoidResult> Result = Task.Run(() => Plugin.OnNewProxyRequestBuild(Request));
             Assert.Matches("^HTTP/1.1 407 Unauth\r\nProxy-Authenticate: NTLM +TlRMTVNTUAAC", Receive(ClientSide));
-            ClientSide.Send(Encoding.ASCII.GetBytes("GET http://intranet.test/ HTTP/1.1\r\n" + Reply + "\r\n"));
+            ClientSide.Send(Encoding.ASCII.GetBytes("GET http://intranet.test/ HTTP/1.1\r\n"));
+            System.Threading.Thread.Sleep(200);
+            ClientSide.Send(Encoding.ASCII.GetBytes(Reply + "\r\n"));
             return Result.Result;
         }
 
