@@ -212,51 +212,50 @@ namespace SharpProxyService
                         {
                             result.WriteToPluginsLog += "->YR\r\n";
                         }
-                        String ResponeSite = H.Helper.StandardOutput.ReadLine();
+                        String HelperResponse = H.Helper.StandardOutput.ReadLine();
                        if (MyConfig.UseVerbose == true)
                     {
-                        result.WriteToPluginsLog += "<-" + ResponeSite + "\r\n";
+                        result.WriteToPluginsLog += "<-" + HelperResponse + "\r\n";
                     }
              
-                        string TTTTTT = "HTTP/1.1 407 Unauth\r\nProxy-Authenticate: NTLM " + ResponeSite.Substring(2) + "\r\nContent-length: 3\r\nProxy-Connection: Keep-Alive\r\n\r\n   ";
-                        byte[] BYTES = Encode.GetBytes(TTTTTT);
+                        string Challenge = "HTTP/1.1 407 Unauth\r\nProxy-Authenticate: NTLM " + HelperResponse.Substring(2) + "\r\nContent-length: 3\r\nProxy-Connection: Keep-Alive\r\n\r\n   ";
+                        byte[] BYTES = Encode.GetBytes(Challenge);
 
                         //send to client
                         CurrentProxyRequest.ClientSocket.Send(BYTES);
                         //get respond, up to the blank line that ends its head
                         BYTES = new byte[2048];
-                        String T = "";
+                        String ClientResponse = "";
                         int Count;
-                        while (!T.Contains("\r\n\r\n") && (Count = CurrentProxyRequest.ClientSocket.Receive(BYTES)) > 0)
+                        while (!ClientResponse.Contains("\r\n\r\n") && (Count = CurrentProxyRequest.ClientSocket.Receive(BYTES)) > 0)
                         {
-                            T += Encode.GetString(BYTES, 0, Count);
+                            ClientResponse += Encode.GetString(BYTES, 0, Count);
                         }
-                        string CLIENTRESPONED = T.Replace("\r", "");
-                        string[] LINES = CLIENTRESPONED.Split(System.Convert.ToChar("\n"));
-                        string TheStupidData = null;
+                        string[] LINES = ClientResponse.Replace("\r", "").Split('\n');
+                        string ClientToken = null;
                         foreach (string LIN in LINES)
                         {
                             if (LIN.ToUpper().StartsWith("PROXY-AUTHORIZATION: NTLM"))
                             {
-                                TheStupidData = LIN.Substring(25);
+                                ClientToken = LIN.Substring(25);
                                 break;
                             }
                         }
                         //send respond for final
-                        if (TheStupidData != null)
+                        if (ClientToken != null)
                         {
                             if (MyConfig.UseVerbose == true)
                             {
                                 result.WriteToPluginsLog += "->KK\r\n";
                             }
-                            H.Helper.StandardInput.WriteLine("KK " + TheStupidData);
-                            ResponeSite = H.Helper.StandardOutput.ReadLine();
-                            result.WriteToPluginsLog += "<-" + ResponeSite + "\r\n";
+                            H.Helper.StandardInput.WriteLine("KK " + ClientToken);
+                            HelperResponse = H.Helper.StandardOutput.ReadLine();
+                            result.WriteToPluginsLog += "<-" + HelperResponse + "\r\n";
 
                             //if up do the stupid DANCE
-                            if (ResponeSite.ToUpper().StartsWith("AF"))
+                            if (HelperResponse.ToUpper().StartsWith("AF"))
                             {
-                                String[] Details = ResponeSite.Replace("AF ", "").Split(System.Convert.ToChar("\\"));
+                                String[] Details = HelperResponse.Replace("AF ", "").Split('\\');
                                 ProxyRequest.Authorization RT = new ProxyRequest.Authorization("NTLM", Details[1], Domain.GetDomain(new System.DirectoryServices.ActiveDirectory.DirectoryContext(System.DirectoryServices.ActiveDirectory.DirectoryContextType.Domain, Details[0])).ToString());
                                 EndPoint_TO_AUTH.Add(CurrentProxyRequest.ClientSocket, RT);
                                 CurrentProxyRequest.AUTHORIZATION.Add(RT);
@@ -267,7 +266,7 @@ namespace SharpProxyService
                             if (MyConfig.UseVerbose == true)
                             {
                                 result.WriteToPluginsLog += "There is no PROXY-AUTHORIZATION: NTLM\r\n";
-                                result.WriteToPluginsLog += "Client response was:\r\n" + T;
+                                result.WriteToPluginsLog += "Client response was:\r\n" + ClientResponse;
                             }
                         }
 
