@@ -118,7 +118,7 @@ namespace SharpProxyService
                     EndPoint_TO_AUTH.Remove(ClientSocket.RemoteEndPoint);
                 }
             }
-            catch (Exception fff)
+            catch (Exception)
             {
 
             }
@@ -150,7 +150,7 @@ namespace SharpProxyService
                     EndPoint_TO_AUTH.Remove(ClientSocket);
                 }
             }
-            catch (Exception fff)
+            catch (Exception)
             {
 
             }
@@ -271,9 +271,9 @@ namespace SharpProxyService
                         }
 
                     }
-                    catch (Exception fff)
+                    catch (Exception ex)
                     {
-                        result.WriteToPluginsLog += fff.Message + "\r\n";
+                        result.WriteToPluginsLog += ex.Message + "\r\n";
                     }
                     H.Busy = false;
 

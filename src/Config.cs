@@ -204,9 +204,9 @@ namespace SharpProxyService
                             {
                                 Processes.Add(new HelperProcess(Helper));
                             }
-                            catch (Exception FFFF)
+                            catch (Exception ex)
                             {
-                                MessageBox.Show(FFFF.ToString());
+                                MessageBox.Show(ex.ToString());
                             }
                         }
                     }
@@ -237,19 +237,19 @@ namespace SharpProxyService
         {
             lock (Processes)
             {
-                foreach (HelperProcess PPP in Processes)
+                foreach (HelperProcess p in Processes)
                 {
                     try
                     {
-                        PPP.Helper.Kill();
+                        p.Helper.Kill();
                     }
                     catch { }
                     try
                     {
-                        PPP.Helper.Dispose();
+                        p.Helper.Dispose();
                     }
                     catch { }
-                    PPP.Helper = null;
+                    p.Helper = null;
                 }
                 Processes.Clear();
             }
