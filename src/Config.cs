@@ -121,7 +121,7 @@ namespace SharpProxyService
         /// <summary>
         /// the helper file name
         /// </summary>
-        String Helper;
+        String HelperFileName;
 
         /// <summary>
         /// get free helper with lock syntax
@@ -202,7 +202,7 @@ namespace SharpProxyService
 
                             try
                             {
-                                Processes.Add(new HelperProcess(Helper));
+                                Processes.Add(new HelperProcess(HelperFileName));
                             }
                             catch (Exception ex)
                             {
@@ -259,11 +259,11 @@ namespace SharpProxyService
         /// constructor
         /// </summary>
         /// <param name="_FileName">filename to be used as xml configuration</param>
-        /// <param name="_Helper">helper image patch</param>
-        public Config(String _FileName, String _Helper)
+        /// <param name="_HelperFileName">helper image patch</param>
+        public Config(String _FileName, String _HelperFileName)
         {
             FileName = _FileName;
-            Helper = _Helper;
+            HelperFileName = _HelperFileName;
             DS = new DataSet("CONFIG");
 
             DataTable DT = new DataTable("FIELDS");
